@@ -45,9 +45,10 @@ namespace JumpDrive
                     // + 2) = 30 ElectricCharge, and half of what is granted, times fixedDeltaTime,
                     // is added.
                     part.Resources["JumpCharge"].amount += (0.5f * part.RequestResource("ElectricCharge", 10 * (1 + part.Resources["JumpCharge"].amount * 0.1f))) * Time.fixedDeltaTime;
-                    beaconAnimation.normalizedTime = Mathf.Min((float)part.Resources["JumpCharge"].amount / (float)part.Resources["JumpCharge"].maxAmount, 1);
+                    if (beaconAnimation != null)
+                        beaconAnimation.normalizedTime = Mathf.Min((float)part.Resources["JumpCharge"].amount / (float)part.Resources["JumpCharge"].maxAmount, 1);
                 }
-                else
+                else if (beaconAnimation != null)
                 {
                     // Once full, the animation loops over its second half, wrapping from 1 back to
                     // 0.5.
@@ -99,7 +100,8 @@ namespace JumpDrive
             // to it.
             part.Resources["ElectricCharge"].amount = part.Resources["JumpCharge"].amount;
             part.Resources["JumpCharge"].amount = 0;
-            beaconAnimation.normalizedTime = 0;
+            if (beaconAnimation != null)
+                beaconAnimation.normalizedTime = 0;
 
             part.Effect("BeaconOff");
 

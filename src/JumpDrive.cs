@@ -152,6 +152,39 @@ namespace JumpDrive
 		public void Jump()
 		{
 			print("Jumping...");
+			// Unit vector plus up to 0.5 of jitter, so the length is 0.5 to 1.5. At resolution 100
+			// the ship arrives 50 to 150 m from the beacon.
+			Vector3d jumpDest = UnityEngine.Random.onUnitSphere + (UnityEngine.Random.insideUnitSphere * 0.5f);
+			// With fetchResolution set, hasBeacon stores the beacon's resolution in the field. It
+			// starts at -1, which triggers the fallback of 100.
+			if (hasBeacon(target, true))
+			{
+				if (resolution >= 0)
+				{
+					print("Resolution successfully retrieved: " + resolution.ToString());
+					jumpDest *= (float)resolution;
+				}
+				else
+				{
+					print("Resolution could not be retrieved, using default value of 100");
+					jumpDest *= 100;
+				}
+			} 
+			else
+			{
+				print("Error! Somehow an invalid target was selected.");
+				Abort();
+				return;
+			}
+
+			// A beacon on the ground cancels the jump before anything is changed.
+			if (target.situation == Vessel.Situations.LANDED || target.situation == Vessel.Situations.PRELAUNCH)
+			{
+				print("Jumps to non-orbiting beacons have not been implemented yet, so the jump has been canceled.");
+				Abort();
+				return;
+			}
+
 			activated = false;
 			part.Resources["JumpCharge"].amount = 0f;
 
@@ -184,45 +217,14 @@ namespace JumpDrive
 			vessel.GoOnRails();
 
 			vessel.situation = Vessel.Situations.ORBITING;
-			// Unit vector plus up to 0.5 of jitter, so the length is 0.5 to 1.5. At resolution 100
-			// the ship arrives 50 to 150 m from the beacon.
-			Vector3d jumpDest = UnityEngine.Random.onUnitSphere + (UnityEngine.Random.insideUnitSphere * 0.5f);
-			// With fetchResolution set, hasBeacon stores the beacon's resolution in the field. It
-			// starts at -1, which triggers the fallback of 100.
-			if (hasBeacon(target, true))
-			{
-				if (resolution >= 0)
-				{
-					print("Resolution successfully retrieved: " + resolution.ToString());
-					jumpDest *= (float)resolution;
-				}
-				else
-				{
-					print("Resolution could not be retrieved, using default value of 100");
-					jumpDest *= 100;
-				}
-			} 
-			else
-			{
-				print("Error! Somehow an invalid target was selected.");
-			}
-
-			// Only move the vessel if the beacon is not on the ground.
-			if (target.situation == Vessel.Situations.LANDED || target.situation == Vessel.Situations.PRELAUNCH)
-			{
-				print("Jumps to non-orbiting beacons have not been implemented yet, so the jump has been canceled.");
-			}
-			else
-			{
-				// New orbit: the beacon's position plus the offset, the beacon's velocity, around
-				// the beacon's body, at the current universal time.
-				vessel.orbit.UpdateFromStateVectors(target.orbit.pos + jumpDest, target.orbit.vel, target.mainBody, Planetarium.GetUniversalTime());
-				vessel.orbit.Init();
-				vessel.orbit.UpdateFromUT(Planetarium.GetUniversalTime());
-				// orbitDriver takes the y and z components swapped relative to orbit.pos.
-				vessel.orbitDriver.pos = vessel.orbit.pos.xzy;
-				vessel.orbitDriver.vel = vessel.orbit.vel;
-			}
+			// New orbit: the beacon's position plus the offset, the beacon's velocity, around
+			// the beacon's body, at the current universal time.
+			vessel.orbit.UpdateFromStateVectors(target.orbit.pos + jumpDest, target.orbit.vel, target.mainBody, Planetarium.GetUniversalTime());
+			vessel.orbit.Init();
+			vessel.orbit.UpdateFromUT(Planetarium.GetUniversalTime());
+			// orbitDriver takes the y and z components swapped relative to orbit.pos.
+			vessel.orbitDriver.pos = vessel.orbit.pos.xzy;
+			vessel.orbitDriver.vel = vessel.orbit.vel;
 			part.Effect("Jump");
 			// Above 10 the arrival orientation is random; otherwise it matches the beacon vessel.
 			if (resolution > 10)

@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using System.Reflection;
 using JumpDrive;
 using UnityEngine;
 using Xunit;
@@ -13,6 +14,7 @@ public class JumpDriveTests
 
 	public JumpDriveTests()
 	{
+		Assembly.Load("JumpDrive");
 		Host.LoadGameData();
 		Host.configs.AddRange(ConfigNode.Parse("PART {\nname = panel\nMODULE {\nname = ModuleDeployableSolarPanel\nisBreakable = true\n}\n}").nodes);
 		Host.StartFlight();
@@ -183,12 +185,20 @@ public class JumpDriveTests
 	}
 
 	[Fact]
-	public void JumpToALandedBeaconLeavesTheOrbitAsItWas()
+	public void JumpToALandedOrLostBeaconLeavesTheVesselAsItWas()
 	{
 		Beacon("Base", Vessel.Situations.LANDED);
-		Drive drive = Jumper();
+		Vessel relay = Beacon("Relay", Vessel.Situations.ORBITING);
+		Drive drive = Jumper("JumpBeacon");
 		Jump(drive, "Base (On Mun's surface)");
 		Assert.Equal(0, drive.part.Resources["JumpCharge"].amount);
+		Assert.Equal(1100, drive.part.vessel.parts[1].Resources["ElectricCharge"].amount);
+		Assert.False(drive.part.vessel.packed);
+		drive.Events["Activate"].Invoke();
+		Host.Frame("Relay (Orbiting Mun)");
+		relay.loaded = true;
+		for (int i = 0; i < 30; i++)
+			Host.Tick();
 		Assert.Same(kerbin, drive.part.vessel.mainBody);
 		Assert.Equal(700000, drive.part.vessel.orbit.pos.x);
 	}
