@@ -147,7 +147,7 @@ namespace JumpDrive
 		}
         #endregion
 
-		#region Taravel
+		#region Travel
 
 		public void Jump()
 		{
