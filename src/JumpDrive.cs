@@ -51,7 +51,7 @@ namespace JumpDrive
 					else
 					{
 						part.Resources["JumpCharge"].amount += cost * chargeRate;
-						jumpAnimation.normalizedTime = (float)((float)part.Resources["JumpCharge"].amount / (float)part.Resources["JumpCharge"].maxAmount);
+						jumpAnimation.normalizedTime = (float)part.Resources["JumpCharge"].amount / (float)part.Resources["JumpCharge"].maxAmount;
 					}
 				}
 			}
@@ -162,7 +162,7 @@ namespace JumpDrive
 				if (resolution >= 0)
 				{
 					print("Resolution successfully retrieved: " + resolution.ToString());
-					jumpDest *= (float)resolution;
+					jumpDest *= resolution;
 				}
 				else
 				{
