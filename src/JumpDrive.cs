@@ -287,13 +287,13 @@ namespace JumpDrive
 			// snapshot.
 			if (ship.loaded) return false;
 
-			foreach (ProtoPartSnapshot part in ship.protoVessel.protoPartSnapshots)
+			foreach (ProtoPartSnapshot partSnapshot in ship.protoVessel.protoPartSnapshots)
 			{
-				foreach (ProtoPartModuleSnapshot module in part.modules)
+				foreach (ProtoPartModuleSnapshot module in partSnapshot.modules)
 				{
 					if (module.moduleName == "JumpBeacon")
 					{
-						print(ship.name + " has a " + part.partName + " part that contains a Jump Beacon");
+						print(ship.name + " has a " + partSnapshot.partName + " part that contains a Jump Beacon");
 
                         
 						// bool.Parse throws if the value is missing or not a boolean string.
